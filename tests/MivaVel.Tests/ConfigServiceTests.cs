@@ -68,8 +68,7 @@ public sealed class ConfigServiceTests : IsolatedFolders
         Directory.CreateDirectory(PortableDir);
         File.WriteAllText(Path.Combine(PortableDir, "config.json"), "{ not json");
         Assert.Null(new ConfigService().Load());
-        var log = Path.Combine(DataDir, "MivaVel", "logs", $"kiosk-{DateTime.Now:yyyy-MM-dd}.log");
-        Assert.Contains("[ERROR] Errore caricamento configurazione", File.ReadAllText(log));
+        Assert.Contains("[ERROR] Errore caricamento configurazione", File.ReadAllText(TodayLog));
 
         var config = TwoMonitors();
         config.Mode = KioskMode.TwoSame;

@@ -12,6 +12,7 @@ public abstract class IsolatedFolders : IDisposable
     protected static readonly string PortableDir = Path.Combine(AppContext.BaseDirectory, "config");
     protected readonly string Root = Directory.CreateTempSubdirectory("mivavel-").FullName;
     protected string DataDir => Path.Combine(Root, "data");
+    protected string TodayLog => Path.Combine(DataDir, "MivaVel", "logs", $"kiosk-{DateTime.Now:yyyy-MM-dd}.log");
 
     protected IsolatedFolders()
     {

@@ -29,8 +29,6 @@ public sealed class ServiceTests : IsolatedFolders
     {
         Logger.Initialize();
         Logger.Error("Prova errore", new InvalidOperationException("dettaglio"));
-
-        var log = Path.Combine(DataDir, "MivaVel", "logs", $"kiosk-{DateTime.Now:yyyy-MM-dd}.log");
-        Assert.EndsWith("[ERROR] Prova errore | InvalidOperationException: dettaglio" + Environment.NewLine, File.ReadAllText(log));
+        Assert.EndsWith("[ERROR] Prova errore | InvalidOperationException: dettaglio" + Environment.NewLine, File.ReadAllText(TodayLog));
     }
 }
