@@ -121,7 +121,7 @@ namespace MivaVel
         {
             _delayTimer.Stop();
             _checkTimer.Stop();
-            foreach (var window in _kioskWindows.Values.ToList())
+            foreach (var window in _kioskWindows.Values)
             {
                 window.Close();
             }
