@@ -17,8 +17,8 @@ namespace MivaVel.Views.Config
         private bool _isServerUrlUnlocked;
 
         /// <summary>
-        /// With no display detected the window shows an error and closes before any handler is
-        /// wired or any control is filled.
+        /// With no display detected the window shows an error, wires no other handler, fills no
+        /// control and closes with a false DialogResult as soon as it is shown.
         /// </summary>
         public ConfiguratorWindow(ConfigService configService, MonitorService monitorService)
         {
@@ -37,8 +37,12 @@ namespace MivaVel.Views.Config
                     MessageBoxButton.OK,
                     MessageBoxImage.Error
                 );
-                DialogResult = false;
-                Close();
+                // DialogResult can be set only on a window shown as a dialog, so it closes once loaded.
+                Loaded += (_, _) =>
+                {
+                    DialogResult = false;
+                    Close();
+                };
                 return;
             }
 
