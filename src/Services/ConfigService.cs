@@ -15,7 +15,7 @@ public sealed class ConfigService
         WriteIndented = true
     };
 
-    private readonly string _primaryBaseDir = Path.Combine(
+    private readonly string _programDataBaseDir = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
         "MivaVel");
     private readonly string _commonDocumentsBaseDir = Path.Combine(
@@ -219,7 +219,7 @@ public sealed class ConfigService
         list.Add(_localLowBaseDir);
         list.Add(_roamingBaseDir);
         list.Add(_commonDocumentsBaseDir);
-        list.Add(_primaryBaseDir);
+        list.Add(_programDataBaseDir);
 
         if (!preferPortable)
         {
