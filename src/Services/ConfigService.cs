@@ -229,7 +229,7 @@ public sealed class ConfigService
         return list;
     }
 
-    public KioskConfig? CreateDefault()
+    public KioskConfig CreateDefault()
     {
         return new KioskConfig
         {
