@@ -121,8 +121,7 @@ public sealed class ConfigService
 
     private string GetDefaultConfigPath()
     {
-        var preferPortable = PreferPortableConfig();
-        var dir = preferPortable ? _portableBaseDir : _localBaseDir;
+        var dir = PreferPortableConfig() ? _portableBaseDir : _localBaseDir;
         return Path.Combine(dir, "config.json");
     }
 
@@ -185,9 +184,8 @@ public sealed class ConfigService
     private IEnumerable<string> GetBaseDirs()
     {
         var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        var candidates = BuildCandidateList();
 
-        foreach (var dir in candidates)
+        foreach (var dir in BuildCandidateList())
         {
             if (string.IsNullOrWhiteSpace(dir))
             {

@@ -12,10 +12,9 @@ public sealed class MonitorService
     public IReadOnlyList<DisplayInfo> GetDisplays()
     {
         var displays = new List<DisplayInfo>();
-        var screens = Screen.AllScreens;
         var index = 1;
 
-        foreach (var screen in screens)
+        foreach (var screen in Screen.AllScreens)
         {
             var bounds = screen.Bounds;
             displays.Add(new DisplayInfo

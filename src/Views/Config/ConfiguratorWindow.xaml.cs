@@ -67,8 +67,7 @@ namespace MivaVel.Views.Config
 
         private void LoadExistingConfig()
         {
-            var loaded = _configService.Load();
-            var cfg = loaded ?? _configService.CreateDefault();
+            var cfg = _configService.Load() ?? _configService.CreateDefault();
 
             BaseUrlBox.Text = cfg.BaseUrl;
             // The server URL stays read-only until UnlockServerUrl accepts the developer PIN.
@@ -291,8 +290,7 @@ namespace MivaVel.Views.Config
                 return;
             }
 
-            var success = _configService.Save(config);
-            if (success)
+            if (_configService.Save(config))
             {
                 // Save can succeed at an alternative location, and the user is shown which path
                 // was used.
