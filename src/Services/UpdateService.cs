@@ -2,7 +2,6 @@ using System.IO;
 using System.Net.Http;
 using System.Text.Json;
 using MivaVel.Views.Shared;
-using MivaVel.Models;
 using System.Windows;
 using System.Reflection;
 
@@ -89,10 +88,10 @@ public sealed class UpdateService
 
         // The await above may resume off the UI thread, so the window is created through the
         // dispatcher. With no running Application, nothing is shown.
-        System.Windows.Application.Current?.Dispatcher.Invoke(() =>
+        Application.Current?.Dispatcher.Invoke(() =>
         {
             var dialog = new UpdateDialog(manifest.Version, currentVersion, downloadPage);
-            dialog.Owner = System.Windows.Application.Current?.MainWindow;
+            dialog.Owner = Application.Current?.MainWindow;
             dialog.Show();
         });
     }
